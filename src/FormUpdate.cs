@@ -66,6 +66,12 @@ namespace ProgramUpdate
             client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(ProgressChanged);
             client.DownloadFileCompleted += (s, ee) =>
             {
+                client.Dispose();
+                if (ee.Error != null || ee.Cancelled)
+                {
+                    MessageBox.Show("Güncelleme indirilemedi!");
+                    Close(); return;
+                }
                 lblDurum.Text = "Program Kuruldu. Açılıyor...";
                 progressBarUpdate.Value = 100;
 

@@ -21,7 +21,7 @@ namespace ProgramUpdate
                 args[1] = string.Join(" ", args.Skip(1));
             }
 
-            if (args.Length != 0)
+            if (args.Length >= argCount)
             {
                 Application.Run(new FormUpdate(args[0], args[1]));
             }

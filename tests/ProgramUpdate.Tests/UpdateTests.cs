@@ -120,7 +120,7 @@ namespace ProgramUpdate.Tests
                 "class P { static void Main() { System.IO.File.WriteAllText(System.AppDomain.CurrentDomain.BaseDirectory + \"started\", \"\"); } }");
             Assert.False(compiled.Errors.HasErrors);
             byte[] served = File.ReadAllBytes(program);
-            string url = Serve(new Dictionary<string, byte[]> { { "/guncelleme/update.txt", Properties("Müşteri") }, { "/guncelleme/Yeni.exe", served } });
+            string url = Serve(new Dictionary<string, byte[]> { { "/guncelleme/update.txt", Properties("Müşteri") }, { "/guncelleme/Yeni.exe", served }, { "/yok/update.txt", Properties("Eski") } });
             string sender = Path.Combine(folder, "sender dir");
             Directory.CreateDirectory(sender);
 
@@ -132,12 +132,16 @@ namespace ProgramUpdate.Tests
                 Thread.Sleep(100);
             }
             Assert.True(File.Exists(Path.Combine(sender, "started")), "the new program was not started");
+
+            // The program is missing on the server: the download fails and nothing is started.
+            Assert.Contains("Güncelleme indirilemedi!", RunMain(url + "yok/update.txt", Path.Combine(sender, "MyApp.exe")));
         }
 
         [Fact]
-        public void NoUrl_SaysEmptyAndCloses()
+        public void MissingArguments_SayEmptyAndClose()
         {
             Assert.Contains("Boş", RunMain());
+            Assert.Contains("Boş", RunMain("update.txt"));
         }
 
         [Fact]
