@@ -53,7 +53,7 @@ namespace ProgramUpdate
 
             Uri adres = new Uri(new Uri(PropertiesUrl), ".");
 
-            string dosyaAdresx = adres.OriginalString + app.AppExe;
+            string dosyaAdresi = adres.OriginalString + app.AppExe;
 
             string senderDir = Path.GetDirectoryName(SenderAppPath);
             string destinationFile = Path.Combine(senderDir, app.NewName + ".exe");
@@ -78,7 +78,7 @@ namespace ProgramUpdate
                 Process.Start(destinationFile);
                 Close(); return;
             };
-            client.DownloadFileAsync(new Uri(dosyaAdresx), destinationFile);
+            client.DownloadFileAsync(new Uri(dosyaAdresi), destinationFile);
         }
 
         private void FormUpdate_Loada(object sender, EventArgs e)
@@ -103,13 +103,13 @@ namespace ProgramUpdate
 
             Uri adres = new Uri(new Uri(PropertiesUrl), ".");
 
-            var dosyaAdresx = adres.OriginalString;
+            var dosyaAdresi = adres.OriginalString;
 
             WebClient client = new WebClient();
             client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(ProgressChanged);
             if (app.AppExe.Contains(".rar"))
             {
-                var url = dosyaAdresx + app.AppExe;
+                var url = dosyaAdresi + app.AppExe;
                 var currentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 if (!IsInsideFolder(currentDirectory, Path.Combine(currentDirectory, app.AppExe)) ||
                     !IsInsideFolder(currentDirectory, Path.Combine(currentDirectory, app.NewName + ".exe")))
@@ -133,7 +133,7 @@ namespace ProgramUpdate
             else
             {
                 var programName = Path.GetFileName(SenderAppPath);
-                var url = dosyaAdresx + programName;
+                var url = dosyaAdresi + programName;
                 client.DownloadFileCompleted += new AsyncCompletedEventHandler(client_DownloadFileCompleted);
                 client.DownloadFileAsync(new Uri(url), SenderAppPath);
             }
